@@ -7,15 +7,21 @@ public class TravelTests : Host
 {
   private static readonly Vector3 Forest = new(0, 0, 1500);
 
-  private static void Near(Vector3 expected, Vector3 actual) => Assert.Equal(0f, (expected - actual).magnitude, 0.01f);
-
-  [Fact]
-  public void WalkingIntoAnOpenPortalLandsBesideItsDestination()
+  // The home circle's first portal leads to the forest runestone, and runestones are open at once.
+  private void StartWithTheForestOpen()
   {
     Set("Bands", "Band0", "BlackForest:1");
     Set("General", "UndiscoveredLocations", "Runestone");
     Start(Small);
     World.Wait(2.1f);
+  }
+
+  private static void Near(Vector3 expected, Vector3 actual) => Assert.Equal(0f, (expected - actual).magnitude, 0.01f);
+
+  [Fact]
+  public void WalkingIntoAnOpenPortalLandsBesideItsDestination()
+  {
+    StartWithTheForestOpen();
     World.WalkInto(Portals(Home)[0]);
     var circle = Location.GetLocation(Home)!.transform.position;
     var away = Forest - Home;
@@ -28,10 +34,7 @@ public class TravelTests : Host
   [Fact]
   public void TravelBranches()
   {
-    Set("Bands", "Band0", "BlackForest:1");
-    Set("General", "UndiscoveredLocations", "Runestone");
-    Start(Small);
-    World.Wait(2.1f);
+    StartWithTheForestOpen();
     // A dark portal does nothing.
     World.Shown.Clear();
     World.WalkInto(Portals(Home)[1]);
@@ -55,10 +58,7 @@ public class TravelTests : Host
   [Fact]
   public void AtTheArrivalRunestoneTheReturnKeyTakesThePlayerBack()
   {
-    Set("Bands", "Band0", "BlackForest:1");
-    Set("General", "UndiscoveredLocations", "Runestone");
-    Start(Small);
-    World.Wait(2.1f);
+    StartWithTheForestOpen();
     var portal = Portals(Home)[0].transform;
     World.WalkInto(portal.gameObject);
     World.Wait(0.5f);

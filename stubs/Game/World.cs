@@ -10,6 +10,7 @@ using Object = UnityEngine.Object;
 
 public static class World
 {
+  private const float Frame = 0.05f;
   // Everything the player was shown, in order, for the host to read back.
   public static readonly List<string> Shown = [];
 
@@ -45,8 +46,6 @@ public static class World
     game.spawn = spawn;
     Engine.RunFrame(Frame);
   }
-
-  private const float Frame = 0.05f;
 
   // Runs the world on for a while.
   public static void Wait(float seconds)
