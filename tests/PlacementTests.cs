@@ -50,7 +50,7 @@ public class PlacementTests : Host
   {
     Start();
     Assert.Equal([-110f, -40f, 30f, 95f, 175f], Circle(0, 60, 130, 220, 280));
-    var portals = Location.GetLocation(At)!.GetComponentsInChildren<Hoverable>().Select(h => ((Component)h).transform).ToList();
+    var portals = Portals(At).Select(p => p.transform).ToList();
     var rim = portals.Max(p => ZoneSystem.instance.GetGroundHeight(p.position));
     Assert.All(portals, p =>
     {
