@@ -174,8 +174,8 @@ public class Plugin : BaseUnityPlugin
 
   private static void TryReturn(Player player, Vector3? fallback = null)
   {
-    // The stored return point takes precedence over the fallback.
-    var destination = Load(player, ReturnKey) ?? fallback;
+    // A fallback given by the caller takes precedence over the stored return point.
+    var destination = fallback ?? Load(player, ReturnKey);
     if (destination == null || !Teleport(player, destination.Value, player.transform.rotation))
     {
       return;
@@ -259,8 +259,9 @@ public class Plugin : BaseUnityPlugin
   private static List<(Heightmap.Biome biome, int weight)> ParseWeights(ConfigEntry<string> entry)
   {
     var list = new List<(Heightmap.Biome, int)>();
-    // Entries without exactly one colon are skipped. Unknown biome names are logged and skipped.
-    foreach (var parts in entry.Value.Split(',').Select(p => p.Split(':')).Where(p => p.Length == 2))
+    // Entries without exactly one colon or a whole weight are skipped. Unknown biome names are
+    // logged and skipped.
+    foreach (var parts in entry.Value.Split(',').Select(p => p.Split(':')).Where(p => p.Length == 2 && int.TryParse(p[1], out _)))
     {
       var name = parts[0].Trim();
       if (name.Equals("Edge", StringComparison.OrdinalIgnoreCase))
