@@ -148,13 +148,12 @@ public class Plugin : BaseUnityPlugin
 
   private static bool CanReturn(Player player, Vector3 pos)
   {
-    var arrival = Load(player, ArrivalKey);
-    if (arrival is not { } v)
+    if (Load(player, ArrivalKey) is not { } arrival)
     {
       return false;
     }
 
-    var d = pos - v;
+    var d = pos - arrival;
     d.y = 0;
     // Horizontal distance only; the player counts as returning within 25 m of where they arrived.
     return d.magnitude < 25f;
@@ -272,7 +271,7 @@ public class Plugin : BaseUnityPlugin
 
       try
       {
-        list.Add(((Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), name, true), int.Parse(parts[1])));
+        list.Add((Enum.Parse<Heightmap.Biome>(name, true), int.Parse(parts[1])));
       }
       catch (ArgumentException)
       {
