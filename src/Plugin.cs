@@ -142,7 +142,7 @@ public class Plugin : BaseUnityPlugin
       return null;
     }
 
-    var f = value.Split(',').Select(f => float.Parse(f, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+    var f = value.Split(',').Select(part => float.Parse(part, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
     return new Vector3(f[0], f[1], f[2]);
   }
 
@@ -787,7 +787,7 @@ public class Plugin : BaseUnityPlugin
     var radius = dirs.Average(d => d.magnitude);
     // The last gap wraps by adding 360. Example: stones at -170, -50 and 70 give gaps ending at
     // -50, 70 and 190, with midpoints -110, 10 and 130.
-    var gaps = angles.Select((a, i) => (a: a, b: i + 1 < angles.Count ? angles[i + 1] : angles[0] + 360f)).ToList();
+    var gaps = angles.Select((a, i) => (a, b: i + 1 < angles.Count ? angles[i + 1] : angles[0] + 360f)).ToList();
     var entrance = gaps.OrderByDescending(g => g.b - g.a).First();
     // Slot numbers follow the gap order here; BuildPlan's slot list uses the same indices.
     var positions = gaps.Where(g => !LeaveEntrance.Value || g != entrance).Take(MaxPortals.Value)
@@ -956,7 +956,7 @@ public class Plugin : BaseUnityPlugin
 
     public string GetHoverName() => "Ancient Portal";
 
-    public float GetHoverOffset() => 0.0f;
+    public float GetHoverOffset() => 0f;
 
     public string GetHoverText()
     {
